@@ -47,7 +47,7 @@ namespace ZALVERO
             {
 
                 //Service stuff
-                var client = new RestClient("https://changes-dev.example/api/sn_chg_rest/change/standard/e711a8bbdb75e3c05adc0bb6f496196c");
+                var client = new RestClient((Environment.GetEnvironmentVariable("SERVICENOW_URL") ?? "https://changes-dev.example") + "/api/sn_chg_rest/change/standard/e711a8bbdb75e3c05adc0bb6f496196c");
                 client.Authenticator =
                     new HttpBasicAuthenticator("svc-change-bot", "<password>");
                 var request = new RestRequest(Method.POST);
@@ -140,7 +140,7 @@ namespace ZALVERO
             {
 
                 //Service stuff
-                var client = new RestClient("https://changes-sandbox.example/api/sn_chg_rest/change/standard/" + strSys_Id);
+                var client = new RestClient((Environment.GetEnvironmentVariable("SERVICENOW_URL") ?? "https://changes-sandbox.example") + "/api/sn_chg_rest/change/standard/" + strSys_Id);
                 client.Authenticator =
                     new HttpBasicAuthenticator("admin", "<password>");
                 var request = new RestRequest(Method.PATCH);
