@@ -18,9 +18,11 @@ namespace ZALVERO
         static int Main(string[] args)
         {
             // CreateCR and PatchToState catch their own exceptions and return 1, so this catch
-            // sees only what escapes them.
+            // sees what escapes them and the state change that a state method reports as failed.
             try {
-                CreateCR();
+                if (CreateCR() != 0) {
+                    return 1;
+                }
                 // The state changes run only when creation produced a sys_id; each one is applied
                 // after the one before it, so the calls must stay in this order.
                 if (!string.IsNullOrEmpty(sys_id)) {
@@ -75,8 +77,8 @@ namespace ZALVERO
                 // into a return of 1.
                 JObject jsonObj = JObject.Parse(response.Content);
                 var strNumber = (string)jsonObj.SelectToken("$.result.number.value");
-                // sys_id is stored before the number is checked, so Main sees whatever the
-                // response carried even when creation is reported as failed.
+                // sys_id is stored before the number is checked, but Main walks it only when
+                // creation succeeds.
                 sys_id = (string)jsonObj.SelectToken("$.result.sys_id.value");
 
                 // A missing or empty number counts as a failed creation.
@@ -106,7 +108,7 @@ namespace ZALVERO
             // The request moves to the Scheduled state first.
             Console.WriteLine("Setting " + strSys_Id + " to Scheduled state");
             string strState = "Scheduled";
-            PatchToState(strSys_Id, strState);
+            if (PatchToState(strSys_Id, strState) != 0) throw new Exception("Failed to set " + strSys_Id + " to " + strState + " state");
 
         }
 
@@ -114,7 +116,7 @@ namespace ZALVERO
         static void Implement(string strSys_Id) {
             Console.WriteLine("Setting " + strSys_Id + " to Implement state");
             string strState = "Implement";
-            PatchToState(strSys_Id, strState);
+            if (PatchToState(strSys_Id, strState) != 0) throw new Exception("Failed to set " + strSys_Id + " to " + strState + " state");
 
         }
 
@@ -122,14 +124,14 @@ namespace ZALVERO
         static void Review(string strSys_Id) {
             Console.WriteLine("Setting " + strSys_Id + " to Review state");
             string strState = "Review";
-            PatchToState(strSys_Id, strState);
+            if (PatchToState(strSys_Id, strState) != 0) throw new Exception("Failed to set " + strSys_Id + " to " + strState + " state");
 
         }
         //set to close
         static void Close(string strSys_Id) {
             Console.WriteLine("Setting " + strSys_Id + " to Closed state");
             string strState = "Closed";
-            PatchToState(strSys_Id, strState);
+            if (PatchToState(strSys_Id, strState) != 0) throw new Exception("Failed to set " + strSys_Id + " to " + strState + " state");
 
         }
 
@@ -160,8 +162,13 @@ namespace ZALVERO
 
                 IRestResponse response = client.Execute(request);
                 // A response that is not JSON throws here, and the catch returns 1. A response
-                // that is JSON is not examined further.
+                // that is JSON but not a success prints its error and returns 1.
                 JObject jsonObj = JObject.Parse(response.Content);
+                if (!response.IsSuccessful)
+                {
+                    Console.WriteLine("ServiceNow answered " + (int)response.StatusCode + ": " + jsonObj.SelectToken("$.error.message"));
+                    return 1;
+                }
 
 
 
